@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CSharpDashboard;
 using Xunit;
 
 namespace CSharpDashboard.Tests
