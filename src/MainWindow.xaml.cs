@@ -101,7 +101,8 @@ namespace CSharpDashboard
             ListLogs.Items.Add($">> Connected dashboard receiver to {address}");
 
             // Use an asynchronous continuous background listening loop on background thread
-            Task.Run(() => ListenToZmqStream(_cts.Token));
+            // The listener owns the socket from here and disposes it when its loop ends.
+            Task.Run(() => ListenToZmqStream(_subSocket, _cts.Token));
         }
 
         private void BtnDisconnect_Click(object sender, RoutedEventArgs e)
@@ -118,10 +119,7 @@ namespace CSharpDashboard
             _cts?.Cancel();
             _isConnected = false;
 
-            // Wait a bit for listener thread to exit loop
-            System.Threading.Thread.Sleep(50);
-
-            _subSocket?.Dispose();
+            // The listener disposes the socket once its current receive returns.
             _subSocket = null;
 
             BtnConnect.IsEnabled = true;
@@ -133,7 +131,7 @@ namespace CSharpDashboard
             ListLogs.Items.Add(">> Disconnected from bridge channel.");
         }
 
-        private void ListenToZmqStream(CancellationToken token)
+        private void ListenToZmqStream(SubscriberSocket socket, CancellationToken token)
         {
             // Cancellation is checked only between receives, so the loop can take up to one 200 ms
             // receive timeout to notice it.
@@ -142,7 +140,7 @@ namespace CSharpDashboard
                 try
                 {
                     // Short blocking recv without blocking UI thread
-                    if (_subSocket.TryReceiveFrameString(TimeSpan.FromMilliseconds(200), out string msg))
+                    if (socket.TryReceiveFrameString(TimeSpan.FromMilliseconds(200), out string msg))
                     {
                         // Invoke runs the handler on the UI thread, which owns Trades and
                         // ListLogs, and blocks the listener until it finishes, so messages are
@@ -152,6 +150,7 @@ namespace CSharpDashboard
                 }
                 catch (Exception) { }
             }
+            socket.Dispose();
         }
 
         private void ProcessZmqMessage(string msg)
